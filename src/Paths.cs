@@ -23,6 +23,8 @@ namespace DK_Patches
         public static string LogFile => Path.Combine(Logs, "ConfigSync.log");
         public static string LogFileBak => Path.Combine(Logs, "ConfigSync.log.bak");
 
+        public static string LoginDataFile => Path.Combine(Root, "LoginData.json");
+
         public static void Ensure()
         {
             Directory.CreateDirectory(Root);
