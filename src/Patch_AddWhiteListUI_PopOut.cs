@@ -34,6 +34,7 @@ namespace DK_Patches
             // window from drawing.
             try
             {
+                if (Current.ProgramState != ProgramState.Playing) return;
                 // If user navigates INTO mod options, bounce back and show message once.
                 if (!OptionsTabHelper.IsModOptions(__instance))
                     return;

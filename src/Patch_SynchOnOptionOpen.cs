@@ -39,6 +39,7 @@ namespace DK_Patches
             {
                 Patch_SyncOnMenuActive.didMenuSync = false;
                 RemoteSyncRunner.ResetFlowFlag();
+                Patch_ModWhitelistPanel_UI.ResetForNewMenu();
                 DKLog.Write("Main menu created — flags reset.");
             }
         }

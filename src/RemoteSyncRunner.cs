@@ -153,6 +153,7 @@ namespace DK_Patches
                         historical: false
                     );
                 });
+                PromptRestartChoice();
 
                 DKLog.Write("Changed XMLs: " + string.Join(", ", result.ChangedFiles));
             }

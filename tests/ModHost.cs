@@ -62,9 +62,10 @@ public static class ModHost
     }
 
     /// <summary>A fresh main menu with a fresh config folder; nothing from earlier tests is left open.</summary>
-    public static string Menu()
+    public static string Menu(bool autoSync = false)
     {
         string config = NewConfig();
+        RemoteSyncMod.Settings.enableAutoSync = autoSync;
         Host.ToMainMenu();
         return config;
     }
@@ -90,6 +91,8 @@ public static class ModHost
         return game;
     }
 
+    public static string DkLog() => File.ReadAllText(Path.Combine(GenFilePaths.ConfigFolderPath, "DKPatches", "Logs", "ConfigSync.log"));
+    public static void CloseAll() { foreach (Window w in Find.WindowStack.Windows.ToList()) w.Close(); }
     public static bool Logged(string text) => Log.Entries.ToList().Any(l => l.Contains(text));
     public static bool Shown(string text) => Messages.Shown.ToList().Any(l => l.Contains(text));
     public static bool OnScreen(string window, string text) => Host.Screen.Any(d => d.Window == window && d.Text != null && d.Text.Contains(text));

@@ -27,15 +27,15 @@ namespace Verse
         public static List<Draw> Screen { get; private set; } = new List<Draw>();
         internal static string DrawingWindow = "Root";
         private static List<Draw> drawing = new List<Draw>();
-        private static readonly List<(string kind, string label)> inputs = new List<(string, string)>();
+        private static readonly List<(string kind, string label, string window)> inputs = new List<(string, string, string)>();
         private static readonly List<(int order, string text, string window)> typed = new List<(int, string, string)>();
         private static readonly Dictionary<string, int> fieldOrder = new Dictionary<string, int>();
         private static readonly List<AsyncOperation> requests = new List<AsyncOperation>();
         private static readonly List<Assembly> modAssemblies = new List<Assembly>();
 
-        /// <summary>Queues a click on the button with this label, or the icon with this tooltip.</summary>
-        public static void Click(string label) => inputs.Add(("Click", label));
-        public static void Toggle(string checkboxLabel) => inputs.Add(("Toggle", checkboxLabel));
+        /// <summary>Queues a click on the button with this label, or the icon with this tooltip, in any window or the named one.</summary>
+        public static void Click(string label, string window = null) => inputs.Add(("Click", label, window));
+        public static void Toggle(string checkboxLabel) => inputs.Add(("Toggle", checkboxLabel, null));
 
         /// <summary>Queues text for the text field drawn order-th (from 0) in its window, or in the named window.</summary>
         public static void Type(int order, string text, string window = null) => typed.Add((order, text, window));
@@ -46,7 +46,7 @@ namespace Verse
 
         internal static bool TakeInput(string kind, string label)
         {
-            int i = inputs.FindIndex(x => x.kind == kind && x.label == label);
+            int i = inputs.FindIndex(x => x.kind == kind && x.label == label && (x.window == null || x.window == DrawingWindow));
             if (i < 0) return false;
             inputs.RemoveAt(i);
             return true;

@@ -105,7 +105,7 @@ namespace Verse
 
     public abstract class ModSettings
     {
-        internal string file;
+        internal string fileName;
         public abstract void ExposeData();
 
         public void Write()
@@ -113,8 +113,8 @@ namespace Verse
             var doc = new XmlDocument();
             Scribe.Begin(LoadSaveMode.Saving, doc.AppendChild(doc.CreateElement("SettingsBlock")));
             try { ExposeData(); } finally { Scribe.End(); }
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            doc.Save(file);
+            Directory.CreateDirectory(GenFilePaths.ConfigFolderPath);
+            doc.Save(Path.Combine(GenFilePaths.ConfigFolderPath, fileName));
         }
     }
 
@@ -129,11 +129,12 @@ namespace Verse
         public T GetSettings<T>() where T : ModSettings, new()
         {
             if (modSettings != null) return (T)modSettings;
-            var settings = new T { file = Path.Combine(GenFilePaths.ConfigFolderPath, GetType().Name + ".xml") };
-            if (File.Exists(settings.file))
+            var settings = new T { fileName = GetType().Name + ".xml" };
+            string file = Path.Combine(GenFilePaths.ConfigFolderPath, settings.fileName);
+            if (File.Exists(file))
             {
                 var doc = new XmlDocument();
-                doc.Load(settings.file);
+                doc.Load(file);
                 Scribe.Begin(LoadSaveMode.LoadingVars, doc.DocumentElement);
                 try { settings.ExposeData(); } finally { Scribe.End(); }
             }
