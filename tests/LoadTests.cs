@@ -7,7 +7,7 @@ using RimWorld;
 using Verse;
 using Xunit;
 
-public class LoadTests
+public class LoadTests : ModTest
 {
     [Fact]
     public void LoadingTheModFolderReadsSettingsAndAppliesThePatches()

@@ -35,6 +35,8 @@ public static class ModHost
         Host.LoadMods(Path.Combine(Root, "stubs", "GameClient"), Root);
     }
 
+    public static void Ensure() { }
+
     public static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dk-" + Guid.NewGuid().ToString("N"))).FullName;
 
     public static string NewConfig() => GenFilePaths.ConfigFolderPath = NewFolder();
@@ -76,8 +78,9 @@ public static class ModHost
         typeof(DKSession).GetProperty("ColonyId").SetValue(null, "");
         TCPNetwork.Network.Ip = connected ? "zelora.example" : "";
         TCPNetwork.Network.Port = connected ? "7777" : "";
-        Directory.CreateDirectory(Path.Combine(GenFilePaths.ConfigFolderPath, "DKPatches"));
-        if (uid != null) File.WriteAllText(Path.Combine(GenFilePaths.ConfigFolderPath, "DKPatches", "LoginData.json"), "{\"UID\":\" " + uid + " \"}");
+        string login = Path.Combine(Directory.CreateDirectory(Path.Combine(GenFilePaths.ConfigFolderPath, "DKPatches")).FullName, "LoginData.json");
+        if (uid == null) File.Delete(login);
+        else File.WriteAllText(login, "{\"UID\":\" " + uid + " \"}");
     }
 
     /// <summary>A new game in play on a fresh config folder, its map generated.</summary>
@@ -96,4 +99,10 @@ public static class ModHost
     public static bool Logged(string text) => Log.Entries.ToList().Any(l => l.Contains(text));
     public static bool Shown(string text) => Messages.Shown.ToList().Any(l => l.Contains(text));
     public static bool OnScreen(string window, string text) => Host.Screen.Any(d => d.Window == window && d.Text != null && d.Text.Contains(text));
+}
+
+/// <summary>Every test class loads the mod first.</summary>
+public abstract class ModTest
+{
+    protected ModTest() => ModHost.Ensure();
 }

@@ -7,7 +7,7 @@ using UnityEngine;
 using Verse;
 using Xunit;
 
-public class OptionsTests
+public class OptionsTests : ModTest
 {
     const string Panel = "61940217";
 

@@ -5,7 +5,7 @@ using RimWorld;
 using Verse;
 using Xunit;
 
-public class SyncTests
+public class SyncTests : ModTest
 {
     const string Payload = "Launcher/Configs/Config.zip", Whitelist = "Launcher/Configs/Whitelist.zip";
 
