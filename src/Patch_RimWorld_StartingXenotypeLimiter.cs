@@ -290,6 +290,7 @@ namespace DK_Patches
         "• Shek\n" +
         "• Bogleg\n" +
         "• Brawnum\n" +
+        "• Buzzer\n" +
         "• Half-foot\n" +
         "• Stoneborn\n" +
         "• Boarskin\n" +

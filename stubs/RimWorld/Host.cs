@@ -190,6 +190,13 @@ namespace Verse
             Current.Root.Start();
         }
 
+        /// <summary>Sets up game from the main menu and opens its starting pawns page.</summary>
+        public static void ConfigureNewGame(Game game)
+        {
+            Current.Game = game;
+            Find.WindowStack.Add(new Page_ConfigureStartingPawns());
+        }
+
         /// <summary>Starts game in play: every GameComponent subclass is made through its (Game)
         /// constructor, then a long event generates the map (with the starting pawns and the
         /// things given) and calls FinalizeInit and StartedNewGame.</summary>
