@@ -83,10 +83,9 @@ public static class ModHost
         else File.WriteAllText(login, "{\"UID\":\" " + uid + " \"}");
     }
 
-    /// <summary>A new game in play on a fresh config folder, its map generated.</summary>
+    /// <summary>A new game in play, its map generated.</summary>
     public static Game Play(bool permadeath = false, params Thing[] things)
     {
-        NewConfig();
         var game = new Game();
         game.Info.permadeathMode = permadeath;
         Host.StartNewGame(game, "Zelora Colony", things);
