@@ -13,7 +13,7 @@ using Verse;
 
 namespace Verse
 {
-    public enum DestroyMode { Vanish, KillFinalize }
+    public enum DestroyMode { Vanish }
 
     public struct IntVec3
     {

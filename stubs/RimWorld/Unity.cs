@@ -22,7 +22,6 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public float xMin => x;
         public float yMin => y;
         public float xMax => x + width;
         public float yMax => y + height;
@@ -133,8 +132,7 @@ namespace UnityEngine.Networking
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
-        public string url;
-        public string method;
+        private readonly string url, method;
         public int timeout;
         public UploadHandler uploadHandler;
         public DownloadHandler downloadHandler;
