@@ -69,11 +69,7 @@ namespace UnityEngine
         public string name;
     }
 
-    public class Texture2D : Texture
-    {
-        public int width, height;
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
-    }
+    public class Texture2D : Texture { }
 
     public static class GUI
     {

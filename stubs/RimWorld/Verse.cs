@@ -393,39 +393,22 @@ namespace Verse
         public static void EndScrollView() { }
     }
 
+    /// <summary>Draws one control after another; nothing is laid out, since nothing is rendered.</summary>
     public class Listing_Standard
     {
-        private Rect rect;
-        private float curY;
-
-        public void Begin(Rect rect) { this.rect = rect; curY = 0f; }
+        public void Begin(Rect rect) { }
         public void End() { }
-        public void Gap(float gapHeight = 12f) => curY += gapHeight;
-
-        public void Label(string label)
-        {
-            Widgets.Label(new Rect(rect.x, curY, rect.width, 22f), label);
-            curY += 24f;
-        }
+        public void Gap(float gapHeight = 12f) { }
+        public void Label(string label) => Widgets.Label(default, label);
 
         public void CheckboxLabeled(string label, ref bool checkOn)
         {
             Host.Record("Checkbox", label + (checkOn ? " [x]" : " [ ]"));
             if (Host.TakeInput("Toggle", label)) checkOn = !checkOn;
-            curY += 24f;
         }
 
-        public string TextEntry(string text)
-        {
-            curY += 30f;
-            return Widgets.TextField(new Rect(rect.x, curY - 30f, rect.width, 28f), text);
-        }
-
-        public bool ButtonText(string label)
-        {
-            curY += 32f;
-            return Widgets.ButtonText(new Rect(rect.x, curY - 32f, rect.width, 30f), label);
-        }
+        public string TextEntry(string text) => Widgets.TextField(default, text);
+        public bool ButtonText(string label) => Widgets.ButtonText(default, label);
     }
 
     public class WidgetRow
@@ -445,11 +428,7 @@ namespace Verse
             foreach (ModContentPack mod in LoadedModManager.RunningMods)
             {
                 string file = Path.Combine(mod.RootDir, "Textures", itemPath + ".png");
-                if (!File.Exists(file)) continue;
-                byte[] png = File.ReadAllBytes(file);
-                // The PNG header holds the size big-endian at bytes 16-23.
-                int Size(int at) => (png[at] << 24) | (png[at + 1] << 16) | (png[at + 2] << 8) | png[at + 3];
-                return new Texture2D(Size(16), Size(20)) { name = itemPath } as T;
+                if (File.Exists(file)) return new Texture2D { name = itemPath } as T;
             }
             if (reportFailure) Log.Error($"Could not load {typeof(T).Name} at '{itemPath}' in any active mod.");
             return null;
@@ -458,7 +437,7 @@ namespace Verse
 
     public static class BaseContent
     {
-        public static readonly Texture2D WhiteTex = new Texture2D(1, 1) { name = "WhiteTex" };
+        public static readonly Texture2D WhiteTex = new Texture2D { name = "WhiteTex" };
     }
 
     public static class Messages
