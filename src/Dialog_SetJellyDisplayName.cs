@@ -123,7 +123,7 @@ namespace DK_Patches
                     else
                         Messages.Message("Failed to update Zelora name: " + err, MessageTypeDefOf.RejectInput, false);
                 });
-            }, "JellyUpdatingName", true, null, showExtraUIInfo: true);
+            }, "JellyUpdatingName", false, null, showExtraUIInfo: true);
 
             Close();
         }

@@ -137,7 +137,12 @@ namespace UnityEngine.Networking
         public long responseCode { get; private set; }
         private readonly Dictionary<string, string> headers = new Dictionary<string, string>();
 
-        public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
+        /// <summary>As in the engine, a request can only be created on the main thread.</summary>
+        public UnityWebRequest(string url, string method)
+        {
+            if (Verse.LongEventHandler.OnWorkerThread) throw new InvalidOperationException("UnityWebRequest can only be created on the main thread.");
+            this.url = url; this.method = method;
+        }
 
         public static UnityWebRequest Get(string uri) =>
             new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerBuffer() };

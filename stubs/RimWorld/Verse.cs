@@ -181,6 +181,8 @@ namespace Verse
             = new Queue<(Action, string, bool, Action<Exception>)>();
         private static readonly List<Action> whenFinished = new List<Action>();
         private static volatile bool running;
+        /// <summary>True on the worker thread while an asynchronous long event runs on it.</summary>
+        [ThreadStatic] internal static bool OnWorkerThread;
 
         public static bool AnyEventNowOrWaiting { get { lock (queue) return running || queue.Count > 0; } }
 
@@ -215,7 +217,7 @@ namespace Verse
                 Host.Record("LongEvent", ev.text);
                 try
                 {
-                    if (ev.async) Task.Run(ev.action).GetAwaiter().GetResult();
+                    if (ev.async) Task.Run(() => { OnWorkerThread = true; try { ev.action(); } finally { OnWorkerThread = false; } }).GetAwaiter().GetResult();
                     else ev.action();
                 }
                 catch (Exception e)
