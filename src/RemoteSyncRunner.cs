@@ -571,11 +571,11 @@ namespace DK_Patches
         }
 
         /// <summary>
-        /// Uses three tiers, and the first hit wins. First is a key attribute whose value on the
+        /// Uses two tiers, and the first hit wins. First is a key attribute whose value on the
         /// server child equals its value on a local child with the same element name, using ordinal
-        /// and case-sensitive comparison. Second is the position among same-named siblings. Third
-        /// is the first local child with that name, and the method returns null only when the local
-        /// side has no child of that name at all.
+        /// and case-sensitive comparison. Second is the position among same-named siblings. The
+        /// method returns null when the local side has no child at that position, so the server
+        /// child is appended.
         /// </summary>
         private static XmlElement FindMatchingChild(XmlElement localParent, XmlElement serverChild, List<XmlElement> localKidsSnapshot)
         {
@@ -618,8 +618,7 @@ namespace DK_Patches
             }
 
             // Picks the local child with the same zero-based occurrence. With two local li
-            // elements and idx 2, no index matches and the fallback below returns the first local
-            // li.
+            // elements and idx 2, no index matches and null is returned.
             int occ = 0;
             for (int i = 0; i < localKidsSnapshot.Count; i++)
             {
@@ -630,8 +629,7 @@ namespace DK_Patches
                 occ++;
             }
 
-            // 3) fallback: first with same name
-            return localKidsSnapshot.FirstOrDefault(l => string.Equals(l.Name, serverChild.Name, StringComparison.Ordinal));
+            return null;
         }
 
         /// <summary>

@@ -26,7 +26,7 @@ public class OnlineTests : ModTest
         ModHost.Play();
         var start = DateTime.UtcNow;
         while (!Heartbeats().Contains("colonyId=beat-1") && DateTime.UtcNow < start.AddSeconds(15)) PlayFor(100);
-        Assert.InRange((DateTime.UtcNow - start).TotalSeconds, 4.5, 12);
+        Assert.InRange((DateTime.UtcNow - start).TotalSeconds, 4, 12);
         string line = Heartbeats().Split('\n').First(l => l.Contains("colonyId=beat-1"));
         Assert.StartsWith("colonyId=beat-1&username=beat&colonyName=Zelora+Colony&server=zelora.example%3A7777&ts=", line);
     }

@@ -120,7 +120,7 @@ public class SyncTests : ModTest
         Assert.Equal("7", (string)merged.Element("localOnly"));
         Assert.Equal(new[] { "A1", "B2" }, merged.Element("mods").Elements().Select(e => e.Value));
         Assert.Equal(new[] { "1", "9" }, merged.Element("keys").Elements().Select(e => e.Value));
-        Assert.Equal(new[] { "2" }, merged.Element("opts").Elements().Select(e => e.Value));
+        Assert.Equal(new[] { "1", "2" }, merged.Element("opts").Elements().Select(e => e.Value));
         Assert.Equal("n", (string)merged.Element("added"));
         Assert.Equal("<New/>", File.ReadAllText(Path.Combine(config, "New.xml")));
         Assert.Equal("<Root/>", File.ReadAllText(Path.Combine(config, "Root.xml")));
