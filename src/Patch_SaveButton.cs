@@ -92,7 +92,11 @@ namespace DK_Patches
             // Once a close method has nulled ActivePopup, every later Tick returns here. The next
             // ArmAndStart resets all the counters.
             if (popup == null || !Find.WindowStack.Windows.Contains(popup))
+            {
+                // A popup that left the stack another way (a load or a quit to menu) frees the button.
+                if (popup != null) SaveSyncUtility.ClosePopupTimeout();
                 return;
+            }
 
             // Wait a few frames so popup actually opens
             if (_framesDelay-- > 0)

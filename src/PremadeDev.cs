@@ -85,7 +85,7 @@ namespace DK_Patches
         }
 
         string url = "https://zelora.example/DkPatches/fetch_events.php?uid=" + Helpers.DKSession.ColonyId;
-        UnityWebRequest req = UnityWebRequest.Get(url);
+        using UnityWebRequest req = UnityWebRequest.Get(url);
         req.downloadHandler = new DownloadHandlerBuffer();
 
         var op = req.SendWebRequest();
@@ -114,8 +114,9 @@ namespace DK_Patches
                 SendConfirmation(evt);
             }
         }
-        catch
+        catch (Exception ex)
         {
+            Log.Error("[ALVITIA EventHooks] ❌ Could not handle events: " + ex.Message);
         }
     }
 
@@ -135,7 +136,7 @@ namespace DK_Patches
 
         // Each item gets its own DropThingsNear call; an entry with count 5 becomes one thing with
         // stackCount 5.
-        foreach (var item in evt.items)
+        foreach (var item in evt.items ?? new List<EventItem>())
         {
             ThingDef def = DefDatabase<ThingDef>.GetNamedSilentFail(item.defName);
             // Unknown defNames are skipped without a log entry, and the rest of the list still
@@ -169,7 +170,7 @@ namespace DK_Patches
             };
 
             string json = JsonConvert.SerializeObject(payload);
-            var req = new UnityWebRequest("https://zelora.example/DkPatches/confirm_event.php", "POST");
+            using var req = new UnityWebRequest("https://zelora.example/DkPatches/confirm_event.php", "POST");
             byte[] raw = Encoding.UTF8.GetBytes(json);
             req.uploadHandler = new UploadHandlerRaw(raw);
             req.downloadHandler = new DownloadHandlerBuffer();

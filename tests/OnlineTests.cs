@@ -69,8 +69,8 @@ public class OnlineTests : ModTest
         finally { Environment.SetEnvironmentVariable("UNITY_HOST_MAP", map); }
     }
 
-    static void Events(string uid) => File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(ModHost.Data, "events")).FullName, uid + ".json"),
-        "[{\"uid\":\"e1\",\"title\":\"A gift\",\"description\":\"From the server\",\"items\":[{\"defName\":\"Gold\",\"count\":5},{\"defName\":\"Nothing\",\"count\":1}]}]");
+    static void Events(string uid, string json = "[{\"uid\":\"e1\",\"title\":\"A gift\",\"description\":\"From the server\",\"items\":[{\"defName\":\"Gold\",\"count\":5},{\"defName\":\"Nothing\",\"count\":1}]}]") =>
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(ModHost.Data, "events")).FullName, uid + ".json"), json);
 
     static Game PlayTicks(int ticks)
     {
@@ -95,6 +95,14 @@ public class OnlineTests : ModTest
         Assert.Equal("(125, 0, 125)", gold.Position.ToString());
         Assert.Contains("{\"uid\":\"gift-1\",\"title\":\"A gift\",\"items\":[{\"defName\":\"Gold\",\"count\":5},{\"defName\":\"Nothing\",\"count\":1}]}",
             File.ReadAllText(Path.Combine(ModHost.Data, "confirmations.txt")));
+
+        Events("gift-1", "[{\"title\":\"No items\"},{\"title\":\"Second\",\"items\":[]}]");
+        for (int i = 0; i < 18000; i++) Find.TickManager.DoSingleTick();
+        Assert.Contains("Letter [PositiveEvent] Second: ", game.letterStack.Received);
+        Assert.Contains("{\"uid\":\"gift-1\",\"title\":\"No items\",\"items\":null}", File.ReadAllText(Path.Combine(ModHost.Data, "confirmations.txt")));
+        Events("gift-1", "not json");
+        for (int i = 0; i < 18000; i++) Find.TickManager.DoSingleTick();
+        Assert.Contains(Log.Entries, l => l.StartsWith("Error: [ALVITIA EventHooks]"));
     }
 
     [Fact]
