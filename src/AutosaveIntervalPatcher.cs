@@ -20,7 +20,7 @@ namespace DK_Patches
     [StaticConstructorOnStartup]
     public static class AutosaveIntervalPatcher
     {
-        static readonly Harmony H;
+        static readonly Harmony harmony;
         /// <summary>
         /// Shared by both postfixes; set after the first message and never cleared, so later
         /// overrides in the same session are not logged.
@@ -29,7 +29,7 @@ namespace DK_Patches
 
         static AutosaveIntervalPatcher()
         {
-            H = new Harmony("com.zelora.autosave.override");
+            harmony = new Harmony("com.zelora.autosave.override");
 
             try
             {
@@ -46,7 +46,7 @@ namespace DK_Patches
                 // getters can end up patched.
                 if (pDays?.GetMethod != null)
                 {
-                    H.Patch(pDays.GetMethod, postfix: new HarmonyMethod(typeof(AutosaveIntervalPatcher), nameof(PostfixDays)));
+                    harmony.Patch(pDays.GetMethod, postfix: new HarmonyMethod(typeof(AutosaveIntervalPatcher), nameof(PostfixDays)));
                 }
 
                 // --- Try ticks property on Autosaver ---
@@ -58,7 +58,7 @@ namespace DK_Patches
 
                 if (pTicks?.GetMethod != null)
                 {
-                    H.Patch(pTicks.GetMethod, postfix: new HarmonyMethod(typeof(AutosaveIntervalPatcher), nameof(PostfixTicks)));
+                    harmony.Patch(pTicks.GetMethod, postfix: new HarmonyMethod(typeof(AutosaveIntervalPatcher), nameof(PostfixTicks)));
                 }
 
                 // --- Fallback: generic property/method finder ---
@@ -79,7 +79,7 @@ namespace DK_Patches
                             ? new HarmonyMethod(typeof(AutosaveIntervalPatcher), nameof(PostfixTicks))
                             : new HarmonyMethod(typeof(AutosaveIntervalPatcher), nameof(PostfixDays));
 
-                        H.Patch(generic, postfix: post);
+                        harmony.Patch(generic, postfix: post);
                     }
                 }
             }

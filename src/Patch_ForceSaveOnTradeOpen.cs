@@ -14,9 +14,9 @@ namespace DK_Patches
     {
     public static void Postfix()
     {
-        var trader = TradeSession.trader?.Faction;
+        var traderFaction = TradeSession.trader?.Faction;
 
-        if (trader != null && !trader.IsPlayer) // Only if NOT the player
+        if (traderFaction != null && !traderFaction.IsPlayer) // Only if NOT the player
         {
             Log.Message("[DK_Trade_Save] Did not save, save method temporarily disabled in need of fix!");
         }

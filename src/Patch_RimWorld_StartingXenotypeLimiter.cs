@@ -73,10 +73,10 @@ namespace DK_Patches
       {
         // Any null link gives null. A pawn without genes or a xenotype therefore yields an empty
         // value and is let through by the next check.
-        string x = pawn?.genes?.Xenotype?.defName;
+        string xenotypeDefName = pawn?.genes?.Xenotype?.defName;
         // Example: a pawn whose xenotype defName is Pigskin passes, while one whose defName is not
         // in the set fails.
-        if (!string.IsNullOrEmpty(x) && !XenotypeRestrictions.AllowedXenotypeNames.Contains(x))
+        if (!string.IsNullOrEmpty(xenotypeDefName) && !XenotypeRestrictions.AllowedXenotypeNames.Contains(xenotypeDefName))
         {
           // Only the first offending pawn is reported. The message shows the xenotype's label
           // rather than its defName.
@@ -191,10 +191,10 @@ namespace DK_Patches
 
       Text.Font = GameFont.Tiny;
       Text.Anchor = TextAnchor.MiddleCenter;
-      string message2 =
+      string inheritanceMessage =
                 "+ There is a 96% chance that childeren inherit genes\n" +
           "+ Archite genes are inherited 100% of the time.     ";
-      Widgets.Label(new Rect(contentRect.x + 20, contentRect.y + 170, contentRect.width - 40, 30), message2);
+      Widgets.Label(new Rect(contentRect.x + 20, contentRect.y + 170, contentRect.width - 40, 30), inheritanceMessage);
 
       Text.Font = GameFont.Medium;
       // A 120 by 40 button, centred horizontally, with its top 55 units above the panel's bottom

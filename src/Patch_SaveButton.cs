@@ -226,7 +226,7 @@ namespace DK_Patches
         /// <summary>
         /// A separate Harmony instance, used only for the patch that is added at runtime.
         /// </summary>
-        private static readonly Harmony _h = new Harmony(HarmonyId);
+        private static readonly Harmony _harmony = new Harmony(HarmonyId);
 
         /// <summary>
         /// The StaticConstructorOnStartup attribute runs this at startup. Any error is logged, not
@@ -264,7 +264,7 @@ namespace DK_Patches
             else
             {
                 // Harmony runs the postfix after each SendSaveToServer call returns normally.
-                _h.Patch(send, postfix: new HarmonyMethod(typeof(DK_SaveSync_RwtHooks), nameof(Postfix_SendSaveToServer)));
+                _harmony.Patch(send, postfix: new HarmonyMethod(typeof(DK_SaveSync_RwtHooks), nameof(Postfix_SendSaveToServer)));
             }
         }
 

@@ -102,12 +102,12 @@ namespace DK_Patches
             // Build metadata
             var username = TryParseUsername(DKSession.ColonyId);
             var colonyName = Find.CurrentMap?.info?.parent?.LabelCap ?? "";
-            var server2 = Network.Ip + ":" + Network.Port;
+            var server = Network.Ip + ":" + Network.Port;
 
             // Verbose: tell us we are actually sending
-            Log.Message($"[ALVITIA Heartbeat] ▶ Sending heartbeat ({username} | {colonyName} | {server2})");
+            Log.Message($"[ALVITIA Heartbeat] ▶ Sending heartbeat ({username} | {colonyName} | {server})");
 
-            SendHeartbeat(DKSession.ColonyId, username, colonyName, server2);
+            SendHeartbeat(DKSession.ColonyId, username, colonyName, server);
         }
 
         public static void Reset()
