@@ -253,24 +253,17 @@ namespace DK_Patches
 
     public override void DoWindowContents(Rect inRect)
     {
-      Rect outerRect = new Rect(
-        inRect.x,
-        inRect.y,
-        inRect.width,
-        inRect.height
-      );
-
       // The background is drawn by hand because doWindowBackground is off.
-      Widgets.DrawBoxSolid(outerRect, new Color(0.15f, 0.15f, 0.15f, 0.9f));
+      Widgets.DrawBoxSolid(inRect, new Color(0.15f, 0.15f, 0.15f, 0.9f));
 
 
       Text.Font = GameFont.Medium;
       Text.Anchor = TextAnchor.UpperLeft;
-      Widgets.Label(new Rect(outerRect.x + 10, outerRect.y + 10, outerRect.width - 20, 32), "Starting Xenotypes Limited!");
+      Widgets.Label(new Rect(inRect.x + 10, inRect.y + 10, inRect.width - 20, 32), "Starting Xenotypes Limited!");
 
       // Set up text style
       Text.Font = GameFont.Small;
-      Widgets.Label(new Rect(outerRect.x + 60, outerRect.y + 38, outerRect.width - 20, outerRect.height + 130),
+      Widgets.Label(new Rect(inRect.x + 60, inRect.y + 38, inRect.width - 20, inRect.height + 130),
         "Only the following xenotypes will allow a Start:\n\n" +
         "• Baseliner\n" +
         "• Dirtmole\n" +
