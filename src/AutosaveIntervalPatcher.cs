@@ -123,7 +123,7 @@ namespace DK_Patches
                 {
                     float days = Prefs.AutosaveIntervalDays; // user-chosen days
                     // Worked example: 0.5 days becomes 30000 ticks and 1.25 days becomes 75000.
-                    int target = Mathf.RoundToInt(days * 60000f);
+                    int target = Mathf.RoundToInt(days * GenDate.TicksPerDay);
                     if (__result != target)
                     {
                         __result = target;

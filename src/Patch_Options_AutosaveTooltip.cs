@@ -65,7 +65,7 @@ namespace DK_Patches
             if (pTicks != null)
             {
                 int ticks = (int)pTicks.GetValue(autosaver, null);
-                return ticks / 60000f; // 60000 ticks/day
+                return (float)ticks / GenDate.TicksPerDay;
             }
 
             return Prefs.AutosaveIntervalDays;

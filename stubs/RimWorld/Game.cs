@@ -239,6 +239,11 @@ namespace RimWorld
         }
     }
 
+    public static class GenDate
+    {
+        public const int TicksPerDay = 60000;
+    }
+
     /// <summary>Autosaves every AutosaveIntervalTicks; a permadeath game keeps its own fixed interval.</summary>
     public class Autosaver
     {
@@ -254,7 +259,7 @@ namespace RimWorld
         private int AutosaveIntervalTicks
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get => Mathf.RoundToInt(AutosaveIntervalDays * 60000f);
+            get => Mathf.RoundToInt(AutosaveIntervalDays * GenDate.TicksPerDay);
         }
 
         public void AutosaverTick()
