@@ -19,7 +19,6 @@ using System.Threading;
 using System.Xml;
 using UnityEngine;
 using Verse;
-using Verse.Steam;
 
 namespace DK_Patches
 {

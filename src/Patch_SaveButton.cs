@@ -10,14 +10,12 @@
  */
 using HarmonyLib;
 using RimWorld;
-using RimWorld.BaseGen;
 using System;
 using System.Reflection;
 using UnityEngine;
 using Verse;
 
 using System.Collections.Generic;
-using Verse.AI.Group;
 
 namespace DK_Patches
 {

@@ -397,9 +397,3 @@ namespace RimWorld
             Widgets.Label(new Rect(0f, 0f, inRect.width, 30f), "Trade with " + (TradeSession.trader?.Name?.ToStringShort ?? "trader"));
     }
 }
-
-namespace RimWorld.BaseGen
-{
-    /// <summary>The game's base generator namespace, imported by the mod and not used.</summary>
-    internal static class BaseGen { }
-}

@@ -478,15 +478,3 @@ namespace Verse
 
     public class Root_Play : Root { }
 }
-
-namespace Verse.Steam
-{
-    /// <summary>The game's Steam layer; the mod imports the namespace and reads the workshop folder on disk itself.</summary>
-    internal static class SteamManager { }
-}
-
-namespace Verse.AI.Group
-{
-    /// <summary>The game's lord (group AI) namespace, imported by the mod and not used.</summary>
-    internal static class LordMaker { }
-}
